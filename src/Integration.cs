@@ -183,11 +183,15 @@ static class SelfTest
 {
 	public static int Verify(string arg)
 	{
-		// Expects three base64 parts split by colons; bad base64 throws instead of returning 2.
+		// Expects three base64 parts split by colons; a wrong count or bad base64 returns 2.
 		string[] parts = arg.Split(':');
 		if (parts.Length != 3) return 2;
 
-		bool ok = Ed25519.Verify(Convert.FromBase64String(parts[0]), Convert.FromBase64String(parts[1]), Convert.FromBase64String(parts[2]));
-		return ok ? 0 : 1;
+		try
+		{
+			bool ok = Ed25519.Verify(Convert.FromBase64String(parts[0]), Convert.FromBase64String(parts[1]), Convert.FromBase64String(parts[2]));
+			return ok ? 0 : 1;
+		}
+		catch (FormatException) { return 2; }
 	}
 }
