@@ -243,9 +243,10 @@ internal sealed class SetupForm : Form
             // In each entry, bytes 8 and 12 hold the image data size and its offset in the file.
             int length = (int)BitConverter.ToUInt32(all, 6 + 16 * pick + 8);
             int offset = (int)BitConverter.ToUInt32(all, 6 + 16 * pick + 12);
-            // The picked frame is decoded by GDI+, which loads both PNG and bitmap data from the
-            // stream.
-            using (Image art = Image.FromStream(new MemoryStream(all, offset, length)))
+            // A PNG frame is decoded by GDI+ from the stream; bitmap data has no file header, so
+            // that frame is read through Icon instead.
+            using (Image art = all[offset] == 0x89 ? Image.FromStream(new MemoryStream(all, offset, length))
+                : AppIcon(top).ToBitmap())
             {
                 Bitmap shown = new Bitmap(box.Width, box.Height);
                 using (Graphics g = Graphics.FromImage(shown))
@@ -334,7 +335,14 @@ internal sealed class SetupForm : Form
                 Log.Write("manifesto: " + e);
                 error = I18n.T("ui.installer.error.network");
             }
-            BeginInvoke((MethodInvoker)delegate { Loaded(m, error); });
+            try
+            {
+                BeginInvoke((MethodInvoker)delegate { Loaded(m, error); });
+            }
+            catch (InvalidOperationException)
+            {
+                // The window was closed meanwhile, so there is nothing left to show the result on.
+            }
         }) { IsBackground = true }.Start();
     }
 
@@ -446,7 +454,14 @@ internal sealed class SetupForm : Form
                 Log.Write("instalação: " + e);
                 error = I18n.T("ui.installer.error.network");
             }
-            BeginInvoke((MethodInvoker)delegate { Finished(dir, error, cancelled); });
+            try
+            {
+                BeginInvoke((MethodInvoker)delegate { Finished(dir, error, cancelled); });
+            }
+            catch (InvalidOperationException)
+            {
+                // The window was closed meanwhile, so there is nothing left to show the result on.
+            }
         }) { IsBackground = true }.Start();
     }
 
