@@ -5,14 +5,14 @@ using Microsoft.Win32;
 
 static class Integration
 {
-	public const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\IdleWarSeasOnline";
+	public const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Config.RegKey;
 
 	public static void Register(string dir, Manifest m)
 	{
 		string uninstallExe = Path.Combine(dir, "Uninstall.exe");
 		using (RegistryKey key = Registry.CurrentUser.CreateSubKey(UninstallKey))
 		{
-			key.SetValue("DisplayName", "Idle WarSeas Online");
+			key.SetValue("DisplayName", Config.ProductName);
 			// The Uninstall.exe icon is used for the entry and the shortcuts, so they show an icon
 			// even if the game exe is gone.
 			key.SetValue("DisplayIcon", uninstallExe + ",0");
@@ -37,7 +37,7 @@ static class Integration
 
 	static string[] ShortcutPaths()
 	{
-		string name = "Idle WarSeas Online.lnk";
+		string name = Config.ProductName + ".lnk";
 		return new string[]
 		{
 			Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), name),
@@ -48,7 +48,7 @@ static class Integration
 	public static void CreateShortcuts(string dir, bool desktop)
 	{
 		string[] p = ShortcutPaths();
-		string target = Path.Combine(dir, "Idle Online.exe");
+		string target = Path.Combine(dir, Config.Exe);
 		string icon = Path.Combine(dir, "Uninstall.exe") + ",0";
 
 		try
@@ -73,7 +73,7 @@ static class Integration
 		sc.TargetPath = target;
 		sc.WorkingDirectory = workDir;
 		sc.IconLocation = icon;
-		sc.Description = "Idle WarSeas Online";
+		sc.Description = Config.ProductName;
 		sc.Save();
 	}
 }
@@ -88,7 +88,7 @@ static class Uninstaller
 
 		// Either the game exe or a readable install list is enough to treat the folder as
 		// installed; with neither the exit code is 2.
-		bool instalado = File.Exists(Path.Combine(dir, "Idle Online.exe")) || Installer.ReadInstalled(dir) != null;
+		bool instalado = File.Exists(Path.Combine(dir, Config.Exe)) || Installer.ReadInstalled(dir) != null;
 		if (!instalado)
 		{
 			Log.Write("desinstalar: o jogo não está em " + dir);
@@ -151,7 +151,7 @@ static class Uninstaller
 
 		// These files are deleted by name even when the install list is missing or does not
 		// contain them.
-		Installer.TryDelete(Path.Combine(dir, "Idle Online.exe"));
+		Installer.TryDelete(Path.Combine(dir, Config.Exe));
 		Installer.TryDelete(Path.Combine(dir, "Uninstall.exe"));
 		Installer.TryDelete(Path.Combine(Path.Combine(dir, "resources"), "build.json"));
 

@@ -90,7 +90,7 @@ internal sealed class SetupForm : Form
         {
             logo.Image = Logo(logo.ClientSize);
         };
-        header.Controls.Add(Lbl("Idle WarSeas Online", 78, 12, 480, 30, Gold, 15f, true));
+        header.Controls.Add(Lbl(Config.ProductName, 78, 12, 480, 30, Gold, 15f, true));
         header.Controls.Add(Lbl(I18n.T("ui.installer.subtitle"), 80, 44, 480, 20, Dim, 9f, false));
         Controls.Add(header);
 
