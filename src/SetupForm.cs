@@ -20,7 +20,7 @@ internal sealed class SetupForm : Form
     /// Ratio of screen DPI to 96; with AutoScaleMode off, every coordinate goes through S and R to
     /// scale by it.
     /// </summary>
-    private readonly float k;
+    private readonly float scale;
 
     private readonly Panel choose = new Panel();
     private readonly Panel downloading = new Panel();
@@ -63,8 +63,8 @@ internal sealed class SetupForm : Form
         AutoScaleMode = AutoScaleMode.None;
         using (Graphics g = CreateGraphics())
         {
-            // At 144 DPI k is 1.5, so the 580x330 client becomes 870x495.
-            k = g.DpiX / 96f;
+            // At 144 DPI scale is 1.5, so the 580x330 client becomes 870x495.
+            scale = g.DpiX / 96f;
         }
         Font = new Font("Segoe UI", 9f);
         Text = I18n.T("ui.installer.title");
@@ -264,7 +264,7 @@ internal sealed class SetupForm : Form
         }
     }
 
-    private int S(int v) { return (int)Math.Round(v * k); }
+    private int S(int v) { return (int)Math.Round(v * scale); }
 
     private Rectangle R(int x, int y, int w, int h)
     {
@@ -543,7 +543,7 @@ internal sealed class SetupForm : Form
         Dictionary<string, object> root = new Dictionary<string, object>();
         // Positions are in scaled pixels; the scale goes with them so the layout can be compared
         // across DPIs.
-        root["scale"] = k;
+        root["scale"] = scale;
         root["page"] = new int[] { page.Width, page.Height };
         root["controls"] = items;
         File.WriteAllText(o.ShotPath + ".json",
