@@ -68,8 +68,8 @@ static class Integration
 	{
 		// WScript.Shell is reached through COM late binding, which is why the Microsoft.CSharp
 		// reference is needed for dynamic.
-		object shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
-		dynamic sc = ((dynamic) shell).CreateShortcut(lnk);
+		dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+		dynamic sc = shell.CreateShortcut(lnk);
 		sc.TargetPath = target;
 		sc.WorkingDirectory = workDir;
 		sc.IconLocation = icon;
